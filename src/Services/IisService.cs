@@ -1,0 +1,150 @@
+using System.Diagnostics;
+using System.IO;
+
+namespace Migration.Core.Services
+{
+    public class IisService :  BaseService
+    {       
+        /// <summary>
+        /// Output and Error stay empty here because the streams are not read into the wrapper; the
+        /// site listing stays on CliProcess.StandardOutput for the caller.
+        /// </summary>
+        public ProcessWrapper GetSites(string workingFolderPath)
+        {          
+            var p = new ProcessWrapper();
+            var x = p.CliProcess;
+            x.StartInfo.WorkingDirectory = workingFolderPath;
+            x.StartInfo.FileName = "powershell";
+
+            if (x.Start())
+            {
+                // Disposing the writer closes PowerShell's standard input, so the session ends
+                // after the two commands and WaitForExit can return.
+                using (StreamWriter sw = x.StandardInput)
+                {
+                    sw.WriteLine(@"Import-Module -Name ""WebAdministration""");
+                    sw.WriteLine(@"Get-ChildItem –Path ""IIS:\Sites""");
+                }
+                x.WaitForExit();
+            }
+
+            return p;
+        }
+
+        public ProcessWrapper StartApplicationPool(string workingFolderPath, string iisApplicationPoolName)
+        {
+            var p = new ProcessWrapper();
+            var x = p.CliProcess;
+            x.StartInfo.WorkingDirectory = workingFolderPath;
+            x.StartInfo.FileName = "C:/Windows/SysWOW64/inetsrv/appcmd";
+            x.StartInfo.ArgumentList.Add("start");
+            x.StartInfo.ArgumentList.Add("apppool");
+            // A null pool name is passed as an empty argument, so appcmd still gets three
+            // arguments.
+            x.StartInfo.ArgumentList.Add(iisApplicationPoolName ?? string.Empty);
+            p.StartProcess();
+            return p;
+        }
+        public ProcessWrapper StopApplicationPool(string workingFolderPath, string iisApplicationPoolName)
+        {
+            var p = new ProcessWrapper();
+            var x = p.CliProcess;
+            x.StartInfo.WorkingDirectory = workingFolderPath;
+            x.StartInfo.FileName = "C:/Windows/SysWOW64/inetsrv/appcmd";
+            x.StartInfo.ArgumentList.Add("stop");
+            x.StartInfo.ArgumentList.Add("apppool");
+            x.StartInfo.ArgumentList.Add(iisApplicationPoolName ?? string.Empty);
+            p.StartProcess();
+            return p;
+        }
+
+        public ProcessWrapper RecycleApplicationPool(string workingFolderPath, string iisApplicationPoolName)
+        {
+            var p = new ProcessWrapper();
+            var x = p.CliProcess;
+            x.StartInfo.WorkingDirectory = workingFolderPath;
+            x.StartInfo.FileName = "C:/Windows/SysWOW64/inetsrv/appcmd";
+            x.StartInfo.ArgumentList.Add("recycle");
+            x.StartInfo.ArgumentList.Add("apppool");
+            x.StartInfo.ArgumentList.Add(iisApplicationPoolName ?? string.Empty);
+            p.StartProcess();
+            return p;
+        }
+
+
+        /// <summary>
+        /// Holds one command-line process together with its start and exit flags and captured text.
+        /// </summary>
+        public class ProcessWrapper
+        {
+            public Process CliProcess { get; set; }
+            public bool CliProcessStarted { get; set; }
+            public bool CliProcessExited { get; set; }
+            public string Output { get; set; }
+            public string Error { get; set; }
+            public ProcessWrapper()
+            {
+                CliProcess = new Process();
+                CliProcess.StartInfo.Verb = "runas";
+                // Redirecting standard input, output and error requires UseShellExecute to be
+                // false.
+                CliProcess.StartInfo.UseShellExecute = false;
+                CliProcess.StartInfo.CreateNoWindow = true;
+                CliProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                CliProcess.StartInfo.RedirectStandardInput = true;
+                CliProcess.StartInfo.RedirectStandardOutput = true;
+                CliProcess.StartInfo.RedirectStandardError = true;
+                CliProcessStarted = false;
+                CliProcessExited = false;
+                Output = string.Empty;
+                Error = string.Empty;
+            }
+            /// <summary>
+            /// Wraps an existing process as given; unlike the parameterless constructor, none of
+            /// the hidden-window or redirection settings are applied.
+            /// </summary>
+            public ProcessWrapper(Process process, bool processStarted = false, bool processExited = false, string output = "", string error = "")
+            {
+                CliProcess = process;
+                CliProcessStarted = processStarted;
+                CliProcessExited = processExited;
+                Output = output;
+                Error = error;
+            }
+
+            public bool StartProcess()
+            {
+                CliProcessStarted = CliProcess.Start();
+                CliProcessExited = false;
+                if (CliProcessStarted)
+                {
+                    // ReadToEnd blocks until the process closes the stream, so Output is complete
+                    // before Error is read.
+                    Output = CliProcess.StandardOutput.ReadToEnd();
+                    Error = CliProcess.StandardError.ReadToEnd();
+                    CliProcess.WaitForExit();
+                    CliProcessExited = true;
+                }
+                // Returns false when Start fails; CliProcessStarted is false then and Output and
+                // Error keep their earlier values.
+                return CliProcessExited;              
+            }
+
+            /// <summary>
+            /// Prefers standard output and falls back to the error text only when output is null,
+            /// empty or whitespace.
+            /// </summary>
+            public string ToProcessString()
+            {
+                var result = Output;
+
+                if (string.IsNullOrWhiteSpace(result))
+                {
+                    result = Error;
+                }
+
+                return result;
+            }
+        }
+    }  
+}
