@@ -212,7 +212,8 @@ namespace Migration.Core
         /// Converts a configuration section to a JSON object.
         /// </summary>
         /// <param name="configurationSettingsSection">The configuration settings section.</param>
-        public static void ToJsonObject(IConfigurationSection configurationSettingsSection)
+        /// <returns>JsonObject.</returns>
+        public static JsonObject ToJsonObject(IConfigurationSection configurationSettingsSection)
         {
             var rootJsonObject = new JsonObject();
             // Keys come back colon-delimited relative to the root, e.g. "A:B:C", and are rebuilt
@@ -236,10 +237,11 @@ namespace Migration.Core
                 // An existing value is never overwritten; the first key seen wins.
                 if (lastJsonObject is not null && lastJsonObject[lastKey] is null)
                 {
-                    // The resulting object is neither returned nor stored.
                     lastJsonObject[lastKey] = value;
                 }
             }
+
+            return rootJsonObject;
         }
 
         /// <summary>
@@ -288,10 +290,9 @@ namespace Migration.Core
             if (remainingSections.Length > 1)
             {
                 var nextSection = remainingSections[1];
-                // A missing intermediate is replaced with a fresh object that is never attached to
-                // the parent, so values under missing paths are lost.
+                // A missing intermediate is created as a JSON object in its parent.
                 SetSettingsSectionValueRecursively(nextSection,
-                    jsonObj[currentSection] ?? new ExpandoObject(), value);
+                    jsonObj[currentSection] ??= new JsonObject(), value);
             }
             else
             {

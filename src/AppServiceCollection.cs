@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Configuration;
 using Migration.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Migration.Core.Settings;
@@ -13,7 +14,7 @@ namespace Migration.Core
             // One shared environment instance, so all services see the same configuration.
             diServices.AddSingleton(appEnv);
             // Add unsaved user selected settings to settings section binding source configuration of Migration Settings
-            diServices.AddSingleton(appEnv.Configuration.BindSettingsSection(
+            diServices.AddSingleton(appEnv.Configuration.BindSettingsSection<MigrationSettingsSection>(
                 AppEnvironment.GetConfigurationMainFilePathKey(),
                 MigrationSettingsSection.GetSectionName(),
                 (instance) =>

@@ -27,6 +27,7 @@ namespace Migration.Core.Utilities
                 strSource = strSource.Substring(iIndexOfBegin
                     + strBegin.Length);
                 int iEnd = strSource.IndexOf(strEnd);
+                int iRest = iEnd + strEnd.Length;
                 if (iEnd != -1)
                 {
                     if (includeEnd)
@@ -36,8 +37,8 @@ namespace Migration.Core.Utilities
 
                     result[0] = strSource.Substring(0, iEnd);
                     // Handles the else case for the rest of the string. 
-                    if (iEnd + strEnd.Length < strSource.Length)
-                        result[1] = strSource.Substring(iEnd + strEnd.Length);
+                    if (iRest < strSource.Length)
+                        result[1] = strSource.Substring(iRest);
                 }
             }
             else

@@ -1,0 +1,9 @@
+namespace Migration.Core.Services
+{
+    /// <summary>
+    /// The common base of the services.
+    /// </summary>
+    public class BaseService
+    {
+    }
+}
