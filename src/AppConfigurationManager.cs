@@ -96,11 +96,9 @@ namespace Migration.Core
             {
                 // Second: if settings section does not exist; serialize and write to json
                 string jsonFilePath = configuration[configurationKey] ?? throw new KeyNotFoundException();
-                // The name is derived from the type, not taken from settingsSectionName, so the
-                // two must agree for the written section to be bound back. The write goes to disk
-                // only; the configuration was built without reload, so it does not see the new
-                // section.
-                AddOrUpdateSettingsSectionInJsonFile(instance, jsonFilePath);
+                // The section is written under settingsSectionName. The write goes to disk only;
+                // the configuration was built without reload, so it does not see the new section.
+                AddOrUpdateSettingsSectionInJsonFile(instance, jsonFilePath, settingsSectionName);
             }
 
             // Third: bind value to settings section in configuration

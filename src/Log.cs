@@ -21,7 +21,7 @@ namespace Migration.Core
         public static void Configure(AppEnvironment env)
         {
             // Read settings
-            long fileSizeLimitBytes = Convert.ToInt64(env.GetSetting("Serilog:FileSizeLimitBytes", "200"), CultureInfo.InvariantCulture);
+            long fileSizeLimitBytes = Convert.ToInt64(env.GetSetting("Serilog:FileSizeLimitBytes", "104857600"), CultureInfo.InvariantCulture);
             // An unparseable level name falls back to Verbose, logging everything; an absent one
             // uses Warning.
             LogEventLevel logLevelDefault = Enum.TryParse(env.GetSetting("Logging:LogLevel:Default", "Warning"), out LogEventLevel defaultLogEventLevel) ?

@@ -6,8 +6,7 @@ namespace Migration.Core.Services
     public class IisService :  BaseService
     {       
         /// <summary>
-        /// Output and Error stay empty here because the streams are not read into the wrapper; the
-        /// site listing stays on CliProcess.StandardOutput for the caller.
+        /// The site listing is read into Output, and the error text into Error.
         /// </summary>
         public ProcessWrapper GetSites(string workingFolderPath)
         {          
@@ -25,6 +24,10 @@ namespace Migration.Core.Services
                     sw.WriteLine(@"Import-Module -Name ""WebAdministration""");
                     sw.WriteLine(@"Get-ChildItem –Path ""IIS:\Sites""");
                 }
+                // Both streams are read while PowerShell runs, so a full pipe cannot block it.
+                var error = x.StandardError.ReadToEndAsync();
+                p.Output = x.StandardOutput.ReadToEnd();
+                p.Error = error.Result;
                 x.WaitForExit();
             }
 
@@ -118,10 +121,11 @@ namespace Migration.Core.Services
                 CliProcessExited = false;
                 if (CliProcessStarted)
                 {
-                    // ReadToEnd blocks until the process closes the stream, so Output is complete
-                    // before Error is read.
+                    // Error is read while Output is read to its end, so a full error pipe cannot
+                    // block the process.
+                    var error = CliProcess.StandardError.ReadToEndAsync();
                     Output = CliProcess.StandardOutput.ReadToEnd();
-                    Error = CliProcess.StandardError.ReadToEnd();
+                    Error = error.Result;
                     CliProcess.WaitForExit();
                     CliProcessExited = true;
                 }

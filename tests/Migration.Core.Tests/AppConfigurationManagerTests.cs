@@ -28,5 +28,19 @@ namespace Migration.Core.Tests
 
             Assert.Equal("value", (string?)JsonNode.Parse(File.ReadAllText(filePath))!["A"]!["B"]!["Name"]);
         }
+
+        [Fact]
+        public void BindSettingsSectionWritesAMissingSectionUnderTheRequestedName()
+        {
+            var filePath = Path.Combine(TestHost.NewFolder(), "appsettings.json");
+            File.WriteAllText(filePath, "{}");
+            var configuration = new ConfigurationBuilder()
+                .AddInMemoryCollection(new Dictionary<string, string?> { ["FilePath"] = filePath })
+                .Build();
+
+            configuration.BindSettingsSection("FilePath", "Other", new Settings.MigrationSettingsSection());
+
+            Assert.NotNull(JsonNode.Parse(File.ReadAllText(filePath))!["Other"]);
+        }
     }
 }

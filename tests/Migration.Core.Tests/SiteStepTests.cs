@@ -103,15 +103,17 @@ namespace Migration.Core.Tests
         [Fact]
         public void IisServiceRecyclesStartedPools_AndListsTheSites()
         {
-            File.WriteAllText(Path.Combine(iisState, "sites"), $"cm\tCmPool\t{cmSite}\n");
+            // A listing longer than a pipe's buffer.
+            File.WriteAllText(Path.Combine(iisState, "sites"), $"cm\tCmPool\t{cmSite}\nlong\tCmPool\t{new string('x', 100000)}\n");
             var iis = new IisService();
 
             Assert.Contains("recycled", iis.RecycleApplicationPool(cmSite, "CmPool").ToProcessString());
             iis.StopApplicationPool(cmSite, "CmPool");
             Assert.Contains("ERROR", iis.RecycleApplicationPool(cmSite, "CmPool").ToProcessString());
 
-            var listing = iis.GetSites(cmSite).CliProcess.StandardOutput.ReadToEnd();
-            Assert.Matches($@"cm\s+Stopped\s+{cmSite}", listing);
+            var listing = Task.Run(() => iis.GetSites(cmSite).Output);
+            Assert.True(listing.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Matches($@"cm\s+Stopped\s+{cmSite}", listing.Result);
         }
     }
 }

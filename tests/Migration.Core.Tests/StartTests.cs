@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Migration.Core.Settings;
 using Xunit;
@@ -35,6 +36,18 @@ namespace Migration.Core.Tests
             {
                 Environment.SetEnvironmentVariable(variable, null);
             }
+        }
+
+        [Fact]
+        public void WithoutASizeLimitSettingTheLogStaysInOneFile()
+        {
+            var root = TestHost.NewFolder();
+            new AppEnvironment("Test", "Migration.Core.Tests", root, new ConfigurationBuilder().Build());
+
+            Log.Warn(new string('x', 300));
+            Log.Warn(new string('x', 300));
+
+            Assert.Single(Directory.GetFiles(Path.Combine(root, "logs")));
         }
 
         [Fact]
