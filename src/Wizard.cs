@@ -195,15 +195,20 @@ namespace Migration.Core
                 {
                     Log.Info("");
                     // Stops the pool so the site does not hold the files being replaced while the
-                    // copy runs. The pool is started again straight after, but only if the copy
-                    // does not throw.
+                    // copy runs. The pool is started again straight after, also when the copy
+                    // throws.
                     Log.Info(SvcIis.StopApplicationPool(workingFolderPath, Settings.General.SitecoreCmIisApplicationPoolName).ToProcessString().RemoveBreaks());
                     Log.Info("");
 
-                    SvcFile.CopyFilesAndFolders("temp/step_0002", sitecoreCmInstanceFolderPath);
-
-                    Log.Info("");
-                    Log.Info(SvcIis.StartApplicationPool(workingFolderPath, Settings.General.SitecoreCmIisApplicationPoolName).ToProcessString().RemoveBreaks());
+                    try
+                    {
+                        SvcFile.CopyFilesAndFolders("temp/step_0002", sitecoreCmInstanceFolderPath);
+                    }
+                    finally
+                    {
+                        Log.Info("");
+                        Log.Info(SvcIis.StartApplicationPool(workingFolderPath, Settings.General.SitecoreCmIisApplicationPoolName).ToProcessString().RemoveBreaks());
+                    }
                     Log.Info("");
                 }
                 else
@@ -318,10 +323,15 @@ namespace Migration.Core
                 Log.Info("");
 
                 var sitecoreCmSourceDependenciesFolderPath = SvcFile.CombinePaths(workingFolderPath, "ContentManagement");
-                SvcFile.CopyFilesAndFolders(sitecoreCmSourceDependenciesFolderPath, sitecoreCmSiteFolderPath);
-
-                Log.Info("");
-                Log.Info(SvcIis.StartApplicationPool(workingFolderPath, Settings.General.SitecoreCmIisApplicationPoolName).ToProcessString().RemoveBreaks());
+                try
+                {
+                    SvcFile.CopyFilesAndFolders(sitecoreCmSourceDependenciesFolderPath, sitecoreCmSiteFolderPath);
+                }
+                finally
+                {
+                    Log.Info("");
+                    Log.Info(SvcIis.StartApplicationPool(workingFolderPath, Settings.General.SitecoreCmIisApplicationPoolName).ToProcessString().RemoveBreaks());
+                }
                 Log.Info("");
             }
             else
@@ -348,10 +358,15 @@ namespace Migration.Core
                 // Both the content management and identity server sources sit under the same
                 // working folder, in ContentManagement and IdentityServer.
                 var sitecoreCmSourceDependenciesFolderPath = SvcFile.CombinePaths(workingFolderPath, "IdentityServer");
-                SvcFile.CopyFilesAndFolders(sitecoreCmSourceDependenciesFolderPath, sitecoreIdentityServerFolderPath);
-
-                Log.Info("");
-                Log.Info(SvcIis.StartApplicationPool(workingFolderPath, Settings.General.SitecoreIdentityServerIisApplicationPoolName).ToProcessString().RemoveBreaks());
+                try
+                {
+                    SvcFile.CopyFilesAndFolders(sitecoreCmSourceDependenciesFolderPath, sitecoreIdentityServerFolderPath);
+                }
+                finally
+                {
+                    Log.Info("");
+                    Log.Info(SvcIis.StartApplicationPool(workingFolderPath, Settings.General.SitecoreIdentityServerIisApplicationPoolName).ToProcessString().RemoveBreaks());
+                }
                 Log.Info("");
             }
             else
@@ -667,15 +682,15 @@ namespace Migration.Core
             // compress files
             SvcFile.CopyFilesAndFolders(@"temp/step_0001_part_0003", @"temp/step_0001_part_00004");
 
-            // Zip errors are logged at info level and swallowed, so the caller cannot tell whether
-            // the zip was written.
+            // Zip errors are logged and thrown on, so the caller knows the zip was not written.
             try
             {
                 SvcFile.GenerateFilesAndFoldersToZip(@"temp/step_0001_part_00004", @"temp/Sitecore_ManagementServices.zip");
             }
             catch (Exception ex)
             {
-                Log.Info(ex.ToString());
+                Log.Error(ex.ToString());
+                throw;
             }
 
             await Task.CompletedTask;
@@ -731,10 +746,15 @@ namespace Migration.Core
                 var workingContentManagementHandlersFolderPath = SvcFile.CombinePaths(workingFolderPath, "ContentManagementHandlers");
                 Log.Info("Variable workingContentManagementHandlersFolderPath: " + workingContentManagementHandlersFolderPath);
 
-                SvcFile.CopyFilesAndFolders(workingContentManagementHandlersFolderPath, sitecoreCmSiteFolderPath);
-
-                Log.Info("");
-                Log.Info(SvcIis.StartApplicationPool(workingFolderPath, Settings.General.SitecoreCmIisApplicationPoolName).ToProcessString().RemoveBreaks());
+                try
+                {
+                    SvcFile.CopyFilesAndFolders(workingContentManagementHandlersFolderPath, sitecoreCmSiteFolderPath);
+                }
+                finally
+                {
+                    Log.Info("");
+                    Log.Info(SvcIis.StartApplicationPool(workingFolderPath, Settings.General.SitecoreCmIisApplicationPoolName).ToProcessString().RemoveBreaks());
+                }
                 Log.Info("");
             }
             else
@@ -749,10 +769,11 @@ namespace Migration.Core
 
         public void ToConsole(Process p, bool pause = false)
         {
-            // Reads all of standard output, then all of standard error. A process that fills its
-            // error pipe while output is still being read can block both sides.
+            // Reads standard error while standard output is read to its end, so a full error pipe
+            // cannot block the process.
+            var error = p.StandardError.ReadToEndAsync();
             Console.WriteLine("Process.StandardOutput: " + p.StandardOutput.ReadToEnd());
-            Console.WriteLine("Process.StandardError: " + p.StandardError.ReadToEnd());
+            Console.WriteLine("Process.StandardError: " + error.Result);
             if (pause)
             {
                 Console.WriteLine("\nPress return/enter key to continue.\n");

@@ -53,11 +53,11 @@ namespace Migration.Core.Utilities
         public static string RemoveStringInBetween(string strBegin, string strEnd, string strSource, bool removeBegin, bool removeEnd)
         {
             // Passes removeBegin and removeEnd through as the include flags, so the markers are
-            // removed only when those flags are set. Replace removes every occurrence of the found
-            // text, not only the first.
+            // removed only when those flags are set. Only the found text at the first begin marker
+            // is removed.
             string[] strings = GetStringInBetween(strBegin, strEnd, strSource, removeBegin, removeEnd);
             if (strings[0] != string.Empty)
-                return strSource.Replace(strings[0], string.Empty);
+                return strSource.Remove(strSource.IndexOf(strBegin) + (removeBegin ? 0 : strBegin.Length), strings[0].Length);
             return strSource;
         }
 
