@@ -11,24 +11,24 @@ namespace Migration.Core.Services
         public ProcessWrapper GetSites(string workingFolderPath)
         {          
             var p = new ProcessWrapper();
-            var x = p.CliProcess;
-            x.StartInfo.WorkingDirectory = workingFolderPath;
-            x.StartInfo.FileName = "powershell";
+            var process = p.CliProcess;
+            process.StartInfo.WorkingDirectory = workingFolderPath;
+            process.StartInfo.FileName = "powershell";
 
-            if (x.Start())
+            if (process.Start())
             {
                 // Disposing the writer closes PowerShell's standard input, so the session ends
                 // after the two commands and WaitForExit can return.
-                using (StreamWriter sw = x.StandardInput)
+                using (StreamWriter sw = process.StandardInput)
                 {
                     sw.WriteLine(@"Import-Module -Name ""WebAdministration""");
                     sw.WriteLine(@"Get-ChildItem –Path ""IIS:\Sites""");
                 }
                 // Both streams are read while PowerShell runs, so a full pipe cannot block it.
-                var error = x.StandardError.ReadToEndAsync();
-                p.Output = x.StandardOutput.ReadToEnd();
+                var error = process.StandardError.ReadToEndAsync();
+                p.Output = process.StandardOutput.ReadToEnd();
                 p.Error = error.Result;
-                x.WaitForExit();
+                process.WaitForExit();
             }
 
             return p;
@@ -37,26 +37,26 @@ namespace Migration.Core.Services
         public ProcessWrapper StartApplicationPool(string workingFolderPath, string iisApplicationPoolName)
         {
             var p = new ProcessWrapper();
-            var x = p.CliProcess;
-            x.StartInfo.WorkingDirectory = workingFolderPath;
-            x.StartInfo.FileName = "C:/Windows/SysWOW64/inetsrv/appcmd";
-            x.StartInfo.ArgumentList.Add("start");
-            x.StartInfo.ArgumentList.Add("apppool");
+            var process = p.CliProcess;
+            process.StartInfo.WorkingDirectory = workingFolderPath;
+            process.StartInfo.FileName = "C:/Windows/SysWOW64/inetsrv/appcmd";
+            process.StartInfo.ArgumentList.Add("start");
+            process.StartInfo.ArgumentList.Add("apppool");
             // A null pool name is passed as an empty argument, so appcmd still gets three
             // arguments.
-            x.StartInfo.ArgumentList.Add(iisApplicationPoolName ?? string.Empty);
+            process.StartInfo.ArgumentList.Add(iisApplicationPoolName ?? string.Empty);
             p.StartProcess();
             return p;
         }
         public ProcessWrapper StopApplicationPool(string workingFolderPath, string iisApplicationPoolName)
         {
             var p = new ProcessWrapper();
-            var x = p.CliProcess;
-            x.StartInfo.WorkingDirectory = workingFolderPath;
-            x.StartInfo.FileName = "C:/Windows/SysWOW64/inetsrv/appcmd";
-            x.StartInfo.ArgumentList.Add("stop");
-            x.StartInfo.ArgumentList.Add("apppool");
-            x.StartInfo.ArgumentList.Add(iisApplicationPoolName ?? string.Empty);
+            var process = p.CliProcess;
+            process.StartInfo.WorkingDirectory = workingFolderPath;
+            process.StartInfo.FileName = "C:/Windows/SysWOW64/inetsrv/appcmd";
+            process.StartInfo.ArgumentList.Add("stop");
+            process.StartInfo.ArgumentList.Add("apppool");
+            process.StartInfo.ArgumentList.Add(iisApplicationPoolName ?? string.Empty);
             p.StartProcess();
             return p;
         }
@@ -64,12 +64,12 @@ namespace Migration.Core.Services
         public ProcessWrapper RecycleApplicationPool(string workingFolderPath, string iisApplicationPoolName)
         {
             var p = new ProcessWrapper();
-            var x = p.CliProcess;
-            x.StartInfo.WorkingDirectory = workingFolderPath;
-            x.StartInfo.FileName = "C:/Windows/SysWOW64/inetsrv/appcmd";
-            x.StartInfo.ArgumentList.Add("recycle");
-            x.StartInfo.ArgumentList.Add("apppool");
-            x.StartInfo.ArgumentList.Add(iisApplicationPoolName ?? string.Empty);
+            var process = p.CliProcess;
+            process.StartInfo.WorkingDirectory = workingFolderPath;
+            process.StartInfo.FileName = "C:/Windows/SysWOW64/inetsrv/appcmd";
+            process.StartInfo.ArgumentList.Add("recycle");
+            process.StartInfo.ArgumentList.Add("apppool");
+            process.StartInfo.ArgumentList.Add(iisApplicationPoolName ?? string.Empty);
             p.StartProcess();
             return p;
         }

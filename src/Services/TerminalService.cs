@@ -10,12 +10,12 @@ namespace Migration.Core.Services
         private static ProcessWrapper RunDotnet(string workingFolderPath, params string[] arguments)
         {
             var p = new ProcessWrapper();
-            var x = p.CliProcess;
-            x.StartInfo.WorkingDirectory = workingFolderPath;
-            x.StartInfo.FileName = "dotnet";
+            var process = p.CliProcess;
+            process.StartInfo.WorkingDirectory = workingFolderPath;
+            process.StartInfo.FileName = "dotnet";
             foreach (var argument in arguments)
             {
-                x.StartInfo.ArgumentList.Add(argument ?? string.Empty);
+                process.StartInfo.ArgumentList.Add(argument ?? string.Empty);
             }
             p.StartProcess();
             return p;
