@@ -39,20 +39,9 @@ namespace Migration.Core
                     .Enrich.WithThreadId()
                     .WriteTo.File(
                         $"{Path.Combine(env.ContentRootPath, "logs")}/Application.{env.ApplicationDateStarted:yyyyMMddHHmmss}.log.txt",
-                        LogEventLevel.Verbose,
-                        "{ThreadId:D5} {Timestamp:HH:mm:ss} {Level:u3} {Message}{NewLine}{Exception}",
-                        null,
-                        fileSizeLimitBytes,
-                        null,
-                        false,
-                        false,
-                        null,
-                        Serilog.RollingInterval.Infinite,
-                        true,
-                        31,
-                        null,
-                        null,
-                        null)
+                        outputTemplate: "{ThreadId:D5} {Timestamp:HH:mm:ss} {Level:u3} {Message}{NewLine}{Exception}",
+                        fileSizeLimitBytes: fileSizeLimitBytes,
+                        rollOnFileSizeLimit: true)
                     .CreateLogger();
         }
 
