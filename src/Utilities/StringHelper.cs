@@ -68,8 +68,7 @@ namespace Migration.Core.Utilities
         {
             var str = source.Trim();
             // Removes only space characters; tabs and line breaks inside the string stay.
-            var strResult = str.Replace(" ", string.Empty);
-            return strResult;
+            return str.Replace(" ", string.Empty);
         }
 
         /// <summary>
@@ -79,9 +78,7 @@ namespace Migration.Core.Utilities
         {
             var str = source.Trim();
             // Collapses any run of whitespace, including line breaks, into one space.
-            var strResult = Regex.Replace(str, @"\s+", " ");
-
-            return strResult;
+            return Regex.Replace(str, @"\s+", " ");
         }
 
         /// <summary>
