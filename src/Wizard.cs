@@ -357,10 +357,10 @@ namespace Migration.Core
 
                 // Both the content management and identity server sources sit under the same
                 // working folder, in ContentManagement and IdentityServer.
-                var sitecoreCmSourceDependenciesFolderPath = SvcFile.CombinePaths(workingFolderPath, "IdentityServer");
+                var sitecoreIdentityServerSourceDependenciesFolderPath = SvcFile.CombinePaths(workingFolderPath, "IdentityServer");
                 try
                 {
-                    SvcFile.CopyFilesAndFolders(sitecoreCmSourceDependenciesFolderPath, sitecoreIdentityServerFolderPath);
+                    SvcFile.CopyFilesAndFolders(sitecoreIdentityServerSourceDependenciesFolderPath, sitecoreIdentityServerFolderPath);
                 }
                 finally
                 {
